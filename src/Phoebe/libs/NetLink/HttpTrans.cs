@@ -49,6 +49,14 @@ namespace Com.Zenvalor.Phoebe.NetLink
         private ManualResetEvent TimeoutObject = new ManualResetEvent(false);
 
         /// <summary>
+        /// 注册代码页编码，上传类型的传输使用gbk编码
+        /// </summary>
+        static HTTPTrans()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        /// <summary>
         /// 设置代理服务器
         /// </summary>
         public override void SetProxy()
@@ -854,11 +862,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
             String DemString = null;
             if (characterSet.ToLower() == "gbk")
             {
-                DemString = System.Text.Encoding.GetEncoding("gbk").GetString(temp);
+                DemString = System.Text.Encoding.Latin1.GetString(temp);
             }
             else
             {
-                DemString = System.Text.Encoding.UTF8.GetString(temp);
+                DemString = System.Text.Encoding.Latin1.GetString(temp);
             }
             int i = 0; int j = 0;
             while (i < DemString.Length)
