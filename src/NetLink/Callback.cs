@@ -29,6 +29,9 @@ namespace Com.Zenvalor.Phoebe.NetLink
         private RevDelegate m_clRevDelegate = null;
         private ResponseDelegate m_clResponseDelegate = null;
 
+        /// <summary>
+        /// 以调用者给出的错误码、发送进度、接收进度和应答数据委托构造
+        /// </summary>
         public Callback(ErrorDelegate clErrorDelegate, SendDelegate clSendDelegate, RevDelegate clRevDelegate, ResponseDelegate clResponseDelegate)
         {
             m_clErrorDelegate = clErrorDelegate;
@@ -37,21 +40,33 @@ namespace Com.Zenvalor.Phoebe.NetLink
             m_clResponseDelegate = clResponseDelegate;
         }
 
+        /// <summary>
+        /// 返回错误码
+        /// </summary>
         public void ExecuteErrorDelegate(Guid clGuid, ErrorCode errorCode, RequestData clRequestData)
         {
             m_clErrorDelegate(clGuid, errorCode, clRequestData);
         }
 
+        /// <summary>
+        /// 返回发送进度
+        /// </summary>
         public void ExecuteSendDelegate(Guid clGuid, long lDataHasSend, long lDataTotal)
         {
             m_clSendDelegate(clGuid, lDataHasSend, lDataTotal);
         }
 
+        /// <summary>
+        /// 返回接收进度
+        /// </summary>
         public void ExecuteRevDelegate(Guid clGuid, long lDataHasRev, long lDataTotal)
         {
             m_clRevDelegate(clGuid, lDataHasRev, lDataTotal);
         }
 
+        /// <summary>
+        /// 返回应答数据
+        /// </summary>
         public void ExecuteResponseDelegate(Guid clGuid, ResponseData clResponseData)
         {
             m_clResponseDelegate(clGuid, clResponseData);
