@@ -187,6 +187,11 @@ namespace Com.Zenvalor.Phoebe.NetLink.Tests
         {
             m_clServer.Body = Encoding.UTF8.GetBytes("via proxy");
             using ProxyServer clTinyproxy = ProxyServer.StartTinyproxy("phoebe", "secret");
+            using ProxyServer clDanted = ProxyServer.StartDanted();
+            UseProxy(ProxyTypes.SOCKS5, clDanted.Port);
+            Run(NewRequest("GET", null));
+
+            // 由socks代理改为http代理
             UseProxy(ProxyTypes.HTTP, clTinyproxy.Port);
             Proxy.Username = "phoebe";
             Proxy.Password = "secret";
@@ -245,6 +250,17 @@ namespace Com.Zenvalor.Phoebe.NetLink.Tests
             Assert.Equal(new[] { ErrorCode.TransportOK, ErrorCode.TransportOK }, clRecorder.Errors);
             Assert.Equal(m_clServer.Body, clRecorder.Response.ResponseDataArray);
             Assert.Equal("socks", clRecorder.Response.Tag);
+
+            // 超过1024字节的应答头
+            m_clServer.LongHeader = true;
+            clRecorder = Run(clRequestData);
+            Assert.Equal(m_clServer.Body, clRecorder.Response.ResponseDataArray);
+
+            // chunked应答写入文件
+            clRequestData.ResponseUsingFile = true;
+            clRequestData.ResponseFile = Path.Combine(m_sDir, "chunked.txt");
+            Run(clRequestData);
+            Assert.Equal(m_clServer.Body, File.ReadAllBytes(clRequestData.ResponseFile));
         }
 
         [Fact]
@@ -265,6 +281,12 @@ namespace Com.Zenvalor.Phoebe.NetLink.Tests
             Assert.Equal(ExpectedMultipart(clRequestData, Encoding.UTF8, baFile), m_clServer.RequestBody);
             Assert.Equal(clRequestData.ResponseFile, clRecorder.Response.ResponseDataFile);
             Assert.Equal(m_clServer.Body, File.ReadAllBytes(clRequestData.ResponseFile));
+
+            // 表单POST
+            clRequestData = NewRequest("POST", "application/x-www-form-urlencoded");
+            clRequestData.RequestDataTexts.Add("a=1&b=2");
+            Run(clRequestData);
+            Assert.Equal("application/x-www-form-urlencoded", m_clServer.RequestHeaders["Content-Type"]);
         }
 
         [Fact]

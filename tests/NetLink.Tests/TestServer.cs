@@ -21,6 +21,10 @@ namespace Com.Zenvalor.Phoebe.NetLink.Tests
         /// 以chunked编码分两块发送应答
         /// </summary>
         public bool Chunked = false;
+        /// <summary>
+        /// 应答头中加入2000字节的X-Padding头
+        /// </summary>
+        public bool LongHeader = false;
 
         public NameValueCollection RequestHeaders;
         public byte[] RequestBody;
@@ -63,6 +67,10 @@ namespace Com.Zenvalor.Phoebe.NetLink.Tests
                 HttpListenerResponse clResponse = clContext.Response;
                 clResponse.StatusCode = StatusCode;
                 clResponse.ContentType = "text/plain; charset=utf-8";
+                if (LongHeader)
+                {
+                    clResponse.AddHeader("X-Padding", new string('p', 2000));
+                }
                 if (Chunked)
                 {
                     clResponse.SendChunked = true;

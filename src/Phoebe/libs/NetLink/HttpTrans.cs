@@ -70,6 +70,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             {
                 if (Proxy.ProxyType == PhoebeGlobal.ProxyTypes.HTTP)
                 {
+                    m_cSocksProxy = null;
                     m_cRecentProxy = new WebProxy();
                     m_cRecentProxy.Address = (new Uri("http://" + Proxy.IP + ":" + Proxy.Port));
                     if (Proxy.Username != "" && Proxy.Password != "")
@@ -79,6 +80,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                 }
                 else
                 {
+                    m_cRecentProxy = null;
                     m_cSocksProxy = new ProxySocket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     m_cSocksProxy.ProxyEndPoint = new IPEndPoint(IPAddress.Parse(Proxy.IP), int.Parse(Proxy.Port));
                     m_cSocksProxy.ProxyUser = Proxy.Username;
@@ -307,7 +309,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             }
             else
             {
-                sHeader = sHeader + "Content-Type: text/xml\r\n";
+                sHeader = sHeader + "Content-Type: " + (clRequestData.httpHead.HTTPContentType == "application/x-www-form-urlencoded" ? "application/x-www-form-urlencoded" : "text/xml") + "\r\n";
 
                 for (int p = 0; p < clRequestData.RequestDataTexts.Count; p++)
                 {
@@ -1208,6 +1210,14 @@ namespace Com.Zenvalor.Phoebe.NetLink
             try
             {
                 nSocketReceived = m_cSocksProxy.Receive(HttpHeadbyte);
+                //应答头可能超过1024字节或分多次到达，接收到"\r\n\r\n"为止
+                while (Encoding.ASCII.GetString(HttpHeadbyte, 0, nSocketReceived).IndexOf("\r\n\r\n") == -1)
+                {
+                    Array.Resize(ref HttpHeadbyte, nSocketReceived + 1024);
+                    int nHeadReceived = m_cSocksProxy.Receive(HttpHeadbyte, nSocketReceived, 1024, SocketFlags.None);
+                    if (nHeadReceived == 0) { break; }
+                    nSocketReceived += nHeadReceived;
+                }
                 clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.TransportOK, clRequestData);
                 //pData--检查接收到的信息是否正常
                 int nTemp = GetServerState(HttpHeadbyte);
@@ -1333,6 +1343,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     {
                         clResponseData.ResponseDataArray = ClearAllLengthInfo(clResponseData.ResponseDataArray,sCharacterSet);
                     }
+                }
+                else if (sTransferEncoding == "chunked")
+                {
+                    clResponseFileStream.Close();
+                    File.WriteAllBytes(clResponseData.ResponseDataFile, ClearAllLengthInfo(File.ReadAllBytes(clResponseData.ResponseDataFile), sCharacterSet));
                 }
             }
             catch (SocketException excp)
