@@ -143,7 +143,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     sBoundary + "--\r\n");
                 for (int p = 0; p < clRequestData.RequestDataTexts.Count; p++)
                 {
-                    string Demstring = (string)(clRequestData.RequestDataTexts[p]);
+                    string sContent = (string)(clRequestData.RequestDataTexts[p]);
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
                         || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -151,11 +151,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length;
                 }
@@ -165,7 +165,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     for (int i = 0; i < clRequestData.RequestDataFiles.Count; i++)
                     {
                         FileInfo clFileInfo = new FileInfo(((RequestFile)clRequestData.RequestDataFiles[i]).FileName);
-                        string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                        string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                         if (clRequestData.TransportType == TransType.AnonymouesUpload
                             || clRequestData.TransportType == TransType.PrintCommonUpload
                             || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -173,11 +173,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             || clRequestData.TransportType == TransType.QuickPrintUpload
                             || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                         {
-                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                         }
                         else
                         {
-                            baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                            baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
                         lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + (long)clFileInfo.Length;
                     }
@@ -198,7 +198,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
 
                 for (int p = 0; p < clRequestData.RequestDataTexts.Count; p++)
                 {
-                    string Demstring = (string)(clRequestData.RequestDataTexts[p]);
+                    string sContent = (string)(clRequestData.RequestDataTexts[p]);
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
                         || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -206,11 +206,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     lSizeOfStreamName += baResult.Length;
                 }
@@ -219,7 +219,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     for (int i = 0; i < clRequestData.RequestDataFiles.Count; i++)
                     {
                         FileInfo clFileInfo = new FileInfo(((RequestFile)clRequestData.RequestDataFiles[i]).FileName);
-                        string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                        string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                         if (clRequestData.TransportType == TransType.AnonymouesUpload
                             || clRequestData.TransportType == TransType.PrintCommonUpload
                             || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -227,11 +227,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             || clRequestData.TransportType == TransType.QuickPrintUpload
                             || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                         {
-                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                         }
                         else
                         {
-                            baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                            baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
                         lSizeOfStreamName = lSizeOfStreamName + baResult.Length + clFileInfo.Length;
                     }
@@ -265,7 +265,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     sBoundary + "--\r\n");
                 for (int p = 0; p < clRequestData.RequestDataTexts.Count; p++)
                 {
-                    string Demstring = (string)(clRequestData.RequestDataTexts[p]);
+                    string sContent = (string)(clRequestData.RequestDataTexts[p]);
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
                         || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -273,11 +273,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length;
                 }
@@ -287,7 +287,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     for (int i = 0; i < clRequestData.RequestDataFiles.Count; i++)
                     {
                         FileInfo clFileInfo = new FileInfo(((RequestFile)clRequestData.RequestDataFiles[i]).FileName);
-                        string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                        string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                         if (clRequestData.TransportType == TransType.AnonymouesUpload
                             || clRequestData.TransportType == TransType.PrintCommonUpload
                             || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -295,11 +295,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             || clRequestData.TransportType == TransType.QuickPrintUpload
                             || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                         {
-                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                         }
                         else
                         {
-                            baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                            baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
                         lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + (long)clFileInfo.Length;
                     }
@@ -313,7 +313,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
 
                 for (int p = 0; p < clRequestData.RequestDataTexts.Count; p++)
                 {
-                    string Demstring = (string)(clRequestData.RequestDataTexts[p]);
+                    string sContent = (string)(clRequestData.RequestDataTexts[p]);
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
                         || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -321,11 +321,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     lSizeOfStreamName += baResult.Length;
                 }
@@ -334,7 +334,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     for (int i = 0; i < clRequestData.RequestDataFiles.Count; i++)
                     {
                         FileInfo clFileInfo = new FileInfo(((RequestFile)clRequestData.RequestDataFiles[i]).FileName);
-                        string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                        string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                         if (clRequestData.TransportType == TransType.AnonymouesUpload
                             || clRequestData.TransportType == TransType.PrintCommonUpload
                             || clRequestData.TransportType == TransType.PrintSynchronousUpload
@@ -342,11 +342,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             || clRequestData.TransportType == TransType.QuickPrintUpload
                             || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                         {
-                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                         }
                         else
                         {
-                            baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                            baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
                         lSizeOfStreamName = lSizeOfStreamName + baResult.Length + clFileInfo.Length;
                     }
@@ -449,7 +449,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             FileStream clFileStream = null;
             try
             {
-            long lDataHasSend = 0; long lDataTotal = 0; int lStreamLength = 102400; byte[] baa = new byte[lStreamLength];
+            long lDataHasSend = 0; long lDataTotal = 0; int nBufferLength = 102400; byte[] baBuffer = new byte[nBufferLength];
             int nReadSize = 0; byte[] baBoundaryBytes = null; byte[] baBoundaryBytesEnd = null;
             long lSizeOfStreamName = 0;
             try
@@ -494,7 +494,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                 {
                     clRequestStream.Write(baBoundaryBytes, 0, baBoundaryBytes.Length);
                 }
-                string Demstring = (string)(clRequestData.RequestDataTexts[i]);
+                string sContent = (string)(clRequestData.RequestDataTexts[i]);
                 byte[] baResult;
                 if (clRequestData.TransportType == TransType.AnonymouesUpload
                     || clRequestData.TransportType == TransType.PrintCommonUpload
@@ -503,11 +503,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     || clRequestData.TransportType == TransType.QuickPrintUpload
                     || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                 {
-                    baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                    baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                 }
                 else
                 {
-                    baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                    baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                 }
                 clRequestStream.Write(baResult, 0, baResult.Length);
 
@@ -544,7 +544,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     {
                         clRequestStream.Write(baBoundaryBytes, 0, baBoundaryBytes.Length);
                     }
-                    string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                    string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                     byte[] baResult;
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
@@ -553,11 +553,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     clRequestStream.Write(baResult, 0, baResult.Length);
                     if (clRequestData.httpHead.HTTPContentType == "multipart/form-data")
@@ -572,7 +572,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     {
                         try
                         {
-                            nReadSize = clFileStream.Read(baa, 0, lStreamLength);
+                            nReadSize = clFileStream.Read(baBuffer, 0, nBufferLength);
                         }
                         catch (IOException)
                         {
@@ -583,7 +583,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         {
                             break;
                         }
-                        clRequestStream.Write(baa, 0, nReadSize);
+                        clRequestStream.Write(baBuffer, 0, nReadSize);
                         lDataHasSend += nReadSize;
                         clCallback.ExecuteSendDelegate(clGuid, lDataHasSend, lDataTotal);
                     }
@@ -647,7 +647,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             int nBufferLength = 1024 * 1024; byte[] pBuffer = new byte[nBufferLength]; int nReadSize = 0;
             ResponseData clResponseData = new ResponseData();
             Int64 lDataHasSend = 0; Int64 lDataTotal;
-            Stream clResponseResponseStream = null;
+            Stream clResponseStream = null;
             FileStream clResponseFileStream = null;
 
             try
@@ -665,7 +665,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             lDataTotal = clHttpWebResponse.ContentLength;
             try
             {
-                clResponseResponseStream = clHttpWebResponse.GetResponseStream();
+                clResponseStream = clHttpWebResponse.GetResponseStream();
             }
             catch (ProtocolViolationException)
             {
@@ -713,7 +713,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             lDataHasSend = 0; nReadSize = 0; int nBufferedSize = 0; Int64 lHaveCopyArrayLength = 0;
             while (true)
             {
-                nReadSize = clResponseResponseStream.Read(pBuffer, nBufferedSize, nBufferLength - nBufferedSize);
+                nReadSize = clResponseStream.Read(pBuffer, nBufferedSize, nBufferLength - nBufferedSize);
                 nBufferedSize += nReadSize;
                 if (nBufferedSize == nBufferLength || nReadSize == 0)
                 {
@@ -737,14 +737,14 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         }
                         else
                         {
-                            Int64 Demindex = clResponseData.ResponseDataArray.Length + 500 * 1024;
-                            if (lHaveCopyArrayLength + nBufferedSize > Demindex)
+                            Int64 lNewLength = clResponseData.ResponseDataArray.Length + 500 * 1024;
+                            if (lHaveCopyArrayLength + nBufferedSize > lNewLength)
                             {
-                                Demindex = lHaveCopyArrayLength + nBufferedSize;
+                                lNewLength = lHaveCopyArrayLength + nBufferedSize;
                             }
-                            byte[] Demtempbyte = new byte[Demindex];
-                            Array.Copy(clResponseData.ResponseDataArray, 0, Demtempbyte, 0, clResponseData.ResponseDataArray.Length);
-                            clResponseData.ResponseDataArray = Demtempbyte;
+                            byte[] baNewArray = new byte[lNewLength];
+                            Array.Copy(clResponseData.ResponseDataArray, 0, baNewArray, 0, clResponseData.ResponseDataArray.Length);
+                            clResponseData.ResponseDataArray = baNewArray;
                             Array.Copy(pBuffer, 0, clResponseData.ResponseDataArray, lHaveCopyArrayLength, nBufferedSize);
                         }
                     }
@@ -778,10 +778,10 @@ namespace Com.Zenvalor.Phoebe.NetLink
                 clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.WebException, clRequestData);
                 return;
             }
-            catch (Exception exception6)
+            catch (Exception excp)
             {
                 clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.UnknownError, clRequestData);
-                PhoebeGlobalTrace.WriteMsgLog("In Response" + exception6.Message.ToString(),true);
+                PhoebeGlobalTrace.WriteMsgLog("In Response" + excp.Message.ToString(),true);
                 return;
             }
             finally
@@ -792,9 +792,9 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     {
                         clResponseFileStream.Close();
                     }
-                    if (clResponseResponseStream != null)
+                    if (clResponseStream != null)
                     {
-                        clResponseResponseStream.Close();
+                        clResponseStream.Close();
                     }
                     if (clHttpWebResponse != null)
                     {
@@ -854,35 +854,35 @@ namespace Com.Zenvalor.Phoebe.NetLink
         /// <summary>
         /// 清除所有chunked分块编码长度信息，同时对数组进信息提取（不包含末尾长度信息）
         /// </summary>
-        /// <param name="temp">待解密数组</param>
+        /// <param name="baChunkedData">待解密数组</param>
         /// <param name="characterSet">numencode的格式，如utf-8、gbk等</param>
         /// <returns>解密后的数组</returns>
-        private byte[] ClearAllLengthInfo(byte[] temp, string characterSet)
+        private byte[] ClearAllLengthInfo(byte[] baChunkedData, string characterSet)
         {
             int nFindPos = 0; int nChunkedDataLength = 0;
-            byte[] baNewResponseDataArray = new byte[temp.Length];
-            String DemString = null;
+            byte[] baNewResponseDataArray = new byte[baChunkedData.Length];
+            String sChunkedData = null;
             if (characterSet.ToLower() == "gbk")
             {
-                DemString = System.Text.Encoding.Latin1.GetString(temp);
+                sChunkedData = System.Text.Encoding.Latin1.GetString(baChunkedData);
             }
             else
             {
-                DemString = System.Text.Encoding.Latin1.GetString(temp);
+                sChunkedData = System.Text.Encoding.Latin1.GetString(baChunkedData);
             }
             int i = 0; int j = 0;
-            while (i < DemString.Length)
+            while (i < sChunkedData.Length)
             {
-                if (DemString[i] == '0' && DemString[i + 1] == '\r' && DemString[i + 2] == '\n') { break; }
-                nFindPos = DemString.Substring(i).IndexOf('\r');
-                nChunkedDataLength = int.Parse(DemString.Substring(i, nFindPos), System.Globalization.NumberStyles.AllowHexSpecifier);
-                Array.Copy(temp, i + nFindPos + 2, baNewResponseDataArray, j, nChunkedDataLength);
+                if (sChunkedData[i] == '0' && sChunkedData[i + 1] == '\r' && sChunkedData[i + 2] == '\n') { break; }
+                nFindPos = sChunkedData.Substring(i).IndexOf('\r');
+                nChunkedDataLength = int.Parse(sChunkedData.Substring(i, nFindPos), System.Globalization.NumberStyles.AllowHexSpecifier);
+                Array.Copy(baChunkedData, i + nFindPos + 2, baNewResponseDataArray, j, nChunkedDataLength);
                 i += nFindPos + 2 + nChunkedDataLength + 2;
                 j += nChunkedDataLength;
             }
-            byte[] demByteArray = new byte[j];
-            Array.Copy(baNewResponseDataArray, 0, demByteArray, 0, j);
-            return demByteArray;
+            byte[] baResult = new byte[j];
+            Array.Copy(baNewResponseDataArray, 0, baResult, 0, j);
+            return baResult;
         }
 
         /// <summary>
@@ -1021,7 +1021,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
         /// <returns>post请求是否正常进行</returns>
         private bool PostRequestBySocksProxy(Guid clGuid, RequestData clRequestData, Callback clCallback, string strHttpHeader)
         {
-            long lDataHasSend = 0; long lDataTotal = 0; int lStreamLength = 102400; byte[] baa = new byte[lStreamLength];
+            long lDataHasSend = 0; long lDataTotal = 0; int nBufferLength = 102400; byte[] baBuffer = new byte[nBufferLength];
             int nReadSize = 0; byte[] baBoundaryBytes = null; byte[] baBoundaryBytesEnd = null;
             long lSizeOfStreamName = 0;
             try
@@ -1054,7 +1054,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     {
                         m_cSocksProxy.Send(baBoundaryBytes);
                     }
-                    string Demstring = (string)(clRequestData.RequestDataTexts[i]);
+                    string sContent = (string)(clRequestData.RequestDataTexts[i]);
                     byte[] baResult;
                     if (clRequestData.TransportType == TransType.AnonymouesUpload
                         || clRequestData.TransportType == TransType.PrintCommonUpload
@@ -1063,11 +1063,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         || clRequestData.TransportType == TransType.QuickPrintUpload
                         || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                     {
-                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                        baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                     }
                     else
                     {
-                        baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                        baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                     }
                     m_cSocksProxy.Send(baResult);
 
@@ -1104,7 +1104,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         {
                             m_cSocksProxy.Send(baBoundaryBytes);
                         }
-                        string Demstring = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
+                        string sContent = ((RequestFile)clRequestData.RequestDataFiles[i]).ContentInfo;
                         byte[] baResult;
                         if (clRequestData.TransportType == TransType.AnonymouesUpload
                             || clRequestData.TransportType == TransType.PrintCommonUpload
@@ -1113,11 +1113,11 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             || clRequestData.TransportType == TransType.QuickPrintUpload
                             || clRequestData.TransportType == TransType.QuickSynchronousUpload)
                         {
-                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(Demstring);
+                            baResult = System.Text.Encoding.GetEncoding("gbk").GetBytes(sContent);
                         }
                         else
                         {
-                            baResult = System.Text.Encoding.UTF8.GetBytes(Demstring);
+                            baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
                         m_cSocksProxy.Send(baResult);
                         if (clRequestData.httpHead.HTTPContentType == "multipart/form-data")
@@ -1132,7 +1132,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         {
                             try
                             {
-                                nReadSize = clFileStream.Read(baa, 0, lStreamLength);
+                                nReadSize = clFileStream.Read(baBuffer, 0, nBufferLength);
                             }
                             catch (IOException)
                             {
@@ -1143,7 +1143,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             {
                                 break;
                             }
-                            m_cSocksProxy.Send(baa, nReadSize, SocketFlags.None);
+                            m_cSocksProxy.Send(baBuffer, nReadSize, SocketFlags.None);
                             lDataHasSend += nReadSize;
                             clCallback.ExecuteSendDelegate(clGuid, lDataHasSend, lDataTotal);
                         }
@@ -1198,7 +1198,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
         /// </remarks>
         private void ResponseBySocksProxy(Guid clGuid, RequestData clRequestData, Callback clCallback)
         {
-            int nThreadNum = 1024 * 1024; byte[] baBuffer = new byte[nThreadNum]; int nReadSize = 0;
+            int nBufferLength = 1024 * 1024; byte[] baBuffer = new byte[nBufferLength]; int nReadSize = 0;
             ResponseData clResponseData = new ResponseData();
             clResponseData.UsingFile = clRequestData.ResponseUsingFile;
             clResponseData.Tag = clRequestData.Tag;
@@ -1206,33 +1206,33 @@ namespace Com.Zenvalor.Phoebe.NetLink
             long lDataHasSend = 0; long lTotalSend = 0; 
             FileStream clResponseFileStream = null;
             //receive
-            byte[] HttpHeadbyte = new byte[1024]; byte[] baBlank = null; int nSocketReceived = 0;
+            byte[] baHttpHead = new byte[1024]; byte[] baBlank = null; int nSocketReceived = 0;
             try
             {
-                nSocketReceived = m_cSocksProxy.Receive(HttpHeadbyte);
+                nSocketReceived = m_cSocksProxy.Receive(baHttpHead);
                 //应答头可能超过1024字节或分多次到达，接收到"\r\n\r\n"为止
-                while (Encoding.ASCII.GetString(HttpHeadbyte, 0, nSocketReceived).IndexOf("\r\n\r\n") == -1)
+                while (Encoding.ASCII.GetString(baHttpHead, 0, nSocketReceived).IndexOf("\r\n\r\n") == -1)
                 {
-                    Array.Resize(ref HttpHeadbyte, nSocketReceived + 1024);
-                    int nHeadReceived = m_cSocksProxy.Receive(HttpHeadbyte, nSocketReceived, 1024, SocketFlags.None);
+                    Array.Resize(ref baHttpHead, nSocketReceived + 1024);
+                    int nHeadReceived = m_cSocksProxy.Receive(baHttpHead, nSocketReceived, 1024, SocketFlags.None);
                     if (nHeadReceived == 0) { break; }
                     nSocketReceived += nHeadReceived;
                 }
                 clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.TransportOK, clRequestData);
                 //pData--检查接收到的信息是否正常
-                int nTemp = GetServerState(HttpHeadbyte);
-                if (nTemp == 1)
+                int nServerState = GetServerState(baHttpHead);
+                if (nServerState == 1)
                 {
                     clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.FileNotFound, clRequestData);
                     return;
                 }
-                else if (nTemp == 2)
+                else if (nServerState == 2)
                 {
                     clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.WebException, clRequestData);
                     return;
                 }
-                Int64 nLength = 0; string sContentEncoding = null; string sTransferEncoding = null; string sCharacterSet = null;
-                GetStartPosAndFileSizeAndContentEncoding(HttpHeadbyte, out nLength, out lTotalSend, out sContentEncoding, out sTransferEncoding, out sCharacterSet);
+                Int64 lStartPos = 0; string sContentEncoding = null; string sTransferEncoding = null; string sCharacterSet = null;
+                GetStartPosAndFileSizeAndContentEncoding(baHttpHead, out lStartPos, out lTotalSend, out sContentEncoding, out sTransferEncoding, out sCharacterSet);
                 clResponseData.httpHead.ContentEncoding = sContentEncoding;
                 clResponseData.httpHead.CharacterSet = sCharacterSet;
 
@@ -1274,7 +1274,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
 
                     try
                     {
-                        clResponseFileStream.Write(HttpHeadbyte, (int)nLength, (int)(nSocketReceived - nLength));
+                        clResponseFileStream.Write(baHttpHead, (int)lStartPos, (int)(nSocketReceived - lStartPos));
                     }
                     catch (IOException)
                     {
@@ -1285,15 +1285,15 @@ namespace Com.Zenvalor.Phoebe.NetLink
                 else
                 {
                     clResponseData.ResponseDataArray = new byte[102400];
-                    Array.Copy(HttpHeadbyte, (int)nLength, clResponseData.ResponseDataArray, 0, (int)(nSocketReceived - nLength));
+                    Array.Copy(baHttpHead, (int)lStartPos, clResponseData.ResponseDataArray, 0, (int)(nSocketReceived - lStartPos));
                 }
 
-                lDataHasSend += (int)(nSocketReceived - nLength); nReadSize = 0; Int64 lHaveCopyArrayLength = lDataHasSend;
+                lDataHasSend += (int)(nSocketReceived - lStartPos); nReadSize = 0; Int64 lHaveCopyArrayLength = lDataHasSend;
                 do
                 {
-                    nSocketReceived = m_cSocksProxy.Receive(baBuffer, nReadSize, nThreadNum - nReadSize, SocketFlags.None);
+                    nSocketReceived = m_cSocksProxy.Receive(baBuffer, nReadSize, nBufferLength - nReadSize, SocketFlags.None);
                     nReadSize += nSocketReceived;
-                    if (nReadSize == nThreadNum || nSocketReceived == 0)
+                    if (nReadSize == nBufferLength || nSocketReceived == 0)
                     {
                         if (clResponseFileStream != null)
                         {
@@ -1315,14 +1315,14 @@ namespace Com.Zenvalor.Phoebe.NetLink
                             }
                             else
                             {
-                                Int64 Demindex = clResponseData.ResponseDataArray.Length + 500 * 1024;
-                                if (lHaveCopyArrayLength + nReadSize > Demindex)
+                                Int64 lNewLength = clResponseData.ResponseDataArray.Length + 500 * 1024;
+                                if (lHaveCopyArrayLength + nReadSize > lNewLength)
                                 {
-                                    Demindex = lHaveCopyArrayLength + nReadSize;
+                                    lNewLength = lHaveCopyArrayLength + nReadSize;
                                 }
-                                byte[] Demtempbyte = new byte[Demindex];
-                                Array.Copy(clResponseData.ResponseDataArray, 0, Demtempbyte, 0, clResponseData.ResponseDataArray.Length);
-                                clResponseData.ResponseDataArray = Demtempbyte;
+                                byte[] baNewArray = new byte[lNewLength];
+                                Array.Copy(clResponseData.ResponseDataArray, 0, baNewArray, 0, clResponseData.ResponseDataArray.Length);
+                                clResponseData.ResponseDataArray = baNewArray;
                                 Array.Copy(baBuffer, 0, clResponseData.ResponseDataArray, lHaveCopyArrayLength, nReadSize);
                             }
                         }
@@ -1453,85 +1453,85 @@ namespace Com.Zenvalor.Phoebe.NetLink
         {
             contentEncoding = null; transferEncoding = null; characterSet = null;
             fileSize = 0;
-            byte[] temp;
-            int tempEnd = 0;
-            string DemString = Encoding.ASCII.GetString(pData);
-            string Demspilt = "\r\n\r\n";
-            offset = DemString.IndexOf(Demspilt) + Demspilt.Length;
+            byte[] baValue;
+            int nValueEnd = 0;
+            string sHead = Encoding.ASCII.GetString(pData);
+            string sHeadEnd = "\r\n\r\n";
+            offset = sHead.IndexOf(sHeadEnd) + sHeadEnd.Length;
 
-            DemString = DemString.ToLower();
-            string DemString1 = DemString;
-            string DemString2 = DemString;
-            string DemString3 = DemString;
-            string zhaoOff = "Content-Length";
-            zhaoOff = zhaoOff.ToLower();
+            sHead = sHead.ToLower();
+            string DemString1 = sHead;
+            string DemString2 = sHead;
+            string DemString3 = sHead;
+            string sFieldName = "Content-Length";
+            sFieldName = sFieldName.ToLower();
 
-            int found = DemString.IndexOf(zhaoOff);
+            int found = sHead.IndexOf(sFieldName);
             if (found == -1) { fileSize = 0; }
             else
             {
-                found = found + zhaoOff.Length + 1;
-                tempEnd = DemString.IndexOf("\r\n", found);
-                if (tempEnd == 0) { fileSize = 0; }
+                found = found + sFieldName.Length + 1;
+                nValueEnd = sHead.IndexOf("\r\n", found);
+                if (nValueEnd == 0) { fileSize = 0; }
                 else
                 {
-                    temp = new byte[tempEnd - found + 1];
-                    Array.Copy(pData, found, temp, 0, tempEnd - found + 1);
-                    DemString = Encoding.ASCII.GetString(temp).Trim();
-                    fileSize = long.Parse(DemString);
+                    baValue = new byte[nValueEnd - found + 1];
+                    Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
+                    sHead = Encoding.ASCII.GetString(baValue).Trim();
+                    fileSize = long.Parse(sHead);
                 }
             }
-            zhaoOff = "Content-Encoding";
-            zhaoOff = zhaoOff.ToLower();
+            sFieldName = "Content-Encoding";
+            sFieldName = sFieldName.ToLower();
 
-            found = DemString1.IndexOf(zhaoOff);
+            found = DemString1.IndexOf(sFieldName);
             if (found == -1) { contentEncoding = ""; }
             else
             {
-                found = found + zhaoOff.Length + 1;
-                tempEnd = DemString1.IndexOf("\r\n", found);
-                if (tempEnd == 0) { contentEncoding = ""; }
+                found = found + sFieldName.Length + 1;
+                nValueEnd = DemString1.IndexOf("\r\n", found);
+                if (nValueEnd == 0) { contentEncoding = ""; }
                 else
                 {
-                    temp = new byte[tempEnd - found + 1];
-                    Array.Copy(pData, found, temp, 0, tempEnd - found + 1);
-                    DemString1 = Encoding.ASCII.GetString(temp).Trim();
+                    baValue = new byte[nValueEnd - found + 1];
+                    Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
+                    DemString1 = Encoding.ASCII.GetString(baValue).Trim();
                     contentEncoding = DemString1;
                 }
             }
 
-            zhaoOff = "Transfer-Encoding";
-            zhaoOff = zhaoOff.ToLower();
-            found = DemString2.IndexOf(zhaoOff);
+            sFieldName = "Transfer-Encoding";
+            sFieldName = sFieldName.ToLower();
+            found = DemString2.IndexOf(sFieldName);
             if (found == -1) { transferEncoding = ""; }
             else
             {
-                found = found + zhaoOff.Length + 1;
-                tempEnd = DemString2.IndexOf("\r\n", found);
-                if (tempEnd == 0) { transferEncoding = ""; }
+                found = found + sFieldName.Length + 1;
+                nValueEnd = DemString2.IndexOf("\r\n", found);
+                if (nValueEnd == 0) { transferEncoding = ""; }
                 else
                 {
-                    temp = new byte[tempEnd - found + 1];
-                    Array.Copy(pData, found, temp, 0, tempEnd - found + 1);
-                    DemString2 = Encoding.ASCII.GetString(temp).Trim();
+                    baValue = new byte[nValueEnd - found + 1];
+                    Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
+                    DemString2 = Encoding.ASCII.GetString(baValue).Trim();
                     transferEncoding = DemString2;
                 }
             }
 
-            zhaoOff = "CharSet";
-            zhaoOff = zhaoOff.ToLower();
-            found = DemString3.IndexOf(zhaoOff);
+            sFieldName = "CharSet";
+            sFieldName = sFieldName.ToLower();
+            found = DemString3.IndexOf(sFieldName);
             if (found == -1) { characterSet = ""; }
             else
             {
-                found = found + zhaoOff.Length + 1;
-                tempEnd = DemString3.IndexOf("\r\n", found);
-                if (tempEnd == 0) { characterSet = ""; }
+                found = found + sFieldName.Length + 1;
+                nValueEnd = DemString3.IndexOf("\r\n", found);
+                if (nValueEnd == 0) { characterSet = ""; }
                 else
                 {
-                    temp = new byte[tempEnd - found + 1];
-                    Array.Copy(pData, found, temp, 0, tempEnd - found + 1);
-                    DemString3 = Encoding.ASCII.GetString(temp).Trim();
+                    baValue = new byte[nValueEnd - found + 1];
+                    Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
+                    DemString3 = Encoding.ASCII.GetString(baValue).Trim();
                     characterSet = DemString3;
                 }
             }
