@@ -179,7 +179,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         {
                             baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
-                        lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + (long)clFileInfo.Length;
+                        lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + clFileInfo.Length;
                     }
                 }
                 //length
@@ -301,7 +301,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
                         {
                             baResult = System.Text.Encoding.UTF8.GetBytes(sContent);
                         }
-                        lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + (long)clFileInfo.Length;
+                        lSizeOfStreamName = lSizeOfStreamName + baBoundaryBytes.Length + baResult.Length + clFileInfo.Length;
                     }
                 }
                 //length
@@ -781,7 +781,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             catch (Exception excp)
             {
                 clCallback.ExecuteErrorDelegate(clGuid, ErrorCode.UnknownError, clRequestData);
-                PhoebeGlobalTrace.WriteMsgLog("In Response" + excp.Message.ToString(),true);
+                PhoebeGlobalTrace.WriteMsgLog("In Response" + excp.Message,true);
                 return;
             }
             finally
@@ -855,21 +855,12 @@ namespace Com.Zenvalor.Phoebe.NetLink
         /// 清除所有chunked分块编码长度信息，同时对数组进信息提取（不包含末尾长度信息）
         /// </summary>
         /// <param name="baChunkedData">待解密数组</param>
-        /// <param name="characterSet">numencode的格式，如utf-8、gbk等</param>
         /// <returns>解密后的数组</returns>
-        private byte[] ClearAllLengthInfo(byte[] baChunkedData, string characterSet)
+        private byte[] ClearAllLengthInfo(byte[] baChunkedData)
         {
             int nFindPos = 0; int nChunkedDataLength = 0;
             byte[] baNewResponseDataArray = new byte[baChunkedData.Length];
-            String sChunkedData = null;
-            if (characterSet.ToLower() == "gbk")
-            {
-                sChunkedData = System.Text.Encoding.Latin1.GetString(baChunkedData);
-            }
-            else
-            {
-                sChunkedData = System.Text.Encoding.Latin1.GetString(baChunkedData);
-            }
+            String sChunkedData = System.Text.Encoding.Latin1.GetString(baChunkedData);
             int i = 0; int j = 0;
             while (i < sChunkedData.Length)
             {
@@ -1206,7 +1197,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             long lDataHasSend = 0; long lTotalSend = 0; 
             FileStream clResponseFileStream = null;
             //receive
-            byte[] baHttpHead = new byte[1024]; byte[] baBlank = null; int nSocketReceived = 0;
+            byte[] baHttpHead = new byte[1024]; int nSocketReceived = 0;
             try
             {
                 nSocketReceived = m_cSocksProxy.Receive(baHttpHead);
@@ -1341,13 +1332,13 @@ namespace Com.Zenvalor.Phoebe.NetLink
                     clResponseData.ResponseDataArray = baTemp;
                     if (sTransferEncoding == "chunked")
                     {
-                        clResponseData.ResponseDataArray = ClearAllLengthInfo(clResponseData.ResponseDataArray,sCharacterSet);
+                        clResponseData.ResponseDataArray = ClearAllLengthInfo(clResponseData.ResponseDataArray);
                     }
                 }
                 else if (sTransferEncoding == "chunked")
                 {
                     clResponseFileStream.Close();
-                    File.WriteAllBytes(clResponseData.ResponseDataFile, ClearAllLengthInfo(File.ReadAllBytes(clResponseData.ResponseDataFile), sCharacterSet));
+                    File.WriteAllBytes(clResponseData.ResponseDataFile, ClearAllLengthInfo(File.ReadAllBytes(clResponseData.ResponseDataFile)));
                 }
             }
             catch (SocketException excp)
@@ -1460,11 +1451,7 @@ namespace Com.Zenvalor.Phoebe.NetLink
             offset = sHead.IndexOf(sHeadEnd) + sHeadEnd.Length;
 
             sHead = sHead.ToLower();
-            string DemString1 = sHead;
-            string DemString2 = sHead;
-            string DemString3 = sHead;
-            string sFieldName = "Content-Length";
-            sFieldName = sFieldName.ToLower();
+            string sFieldName = "content-length";
 
             int found = sHead.IndexOf(sFieldName);
             if (found == -1) { fileSize = 0; }
@@ -1477,62 +1464,55 @@ namespace Com.Zenvalor.Phoebe.NetLink
                 {
                     baValue = new byte[nValueEnd - found + 1];
                     Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
-                    sHead = Encoding.ASCII.GetString(baValue).Trim();
-                    fileSize = long.Parse(sHead);
+                    fileSize = long.Parse(Encoding.ASCII.GetString(baValue).Trim());
                 }
             }
-            sFieldName = "Content-Encoding";
-            sFieldName = sFieldName.ToLower();
+            sFieldName = "content-encoding";
 
-            found = DemString1.IndexOf(sFieldName);
+            found = sHead.IndexOf(sFieldName);
             if (found == -1) { contentEncoding = ""; }
             else
             {
                 found = found + sFieldName.Length + 1;
-                nValueEnd = DemString1.IndexOf("\r\n", found);
+                nValueEnd = sHead.IndexOf("\r\n", found);
                 if (nValueEnd == 0) { contentEncoding = ""; }
                 else
                 {
                     baValue = new byte[nValueEnd - found + 1];
                     Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
-                    DemString1 = Encoding.ASCII.GetString(baValue).Trim();
-                    contentEncoding = DemString1;
+                    contentEncoding = Encoding.ASCII.GetString(baValue).Trim();
                 }
             }
 
-            sFieldName = "Transfer-Encoding";
-            sFieldName = sFieldName.ToLower();
-            found = DemString2.IndexOf(sFieldName);
+            sFieldName = "transfer-encoding";
+            found = sHead.IndexOf(sFieldName);
             if (found == -1) { transferEncoding = ""; }
             else
             {
                 found = found + sFieldName.Length + 1;
-                nValueEnd = DemString2.IndexOf("\r\n", found);
+                nValueEnd = sHead.IndexOf("\r\n", found);
                 if (nValueEnd == 0) { transferEncoding = ""; }
                 else
                 {
                     baValue = new byte[nValueEnd - found + 1];
                     Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
-                    DemString2 = Encoding.ASCII.GetString(baValue).Trim();
-                    transferEncoding = DemString2;
+                    transferEncoding = Encoding.ASCII.GetString(baValue).Trim();
                 }
             }
 
-            sFieldName = "CharSet";
-            sFieldName = sFieldName.ToLower();
-            found = DemString3.IndexOf(sFieldName);
+            sFieldName = "charset";
+            found = sHead.IndexOf(sFieldName);
             if (found == -1) { characterSet = ""; }
             else
             {
                 found = found + sFieldName.Length + 1;
-                nValueEnd = DemString3.IndexOf("\r\n", found);
+                nValueEnd = sHead.IndexOf("\r\n", found);
                 if (nValueEnd == 0) { characterSet = ""; }
                 else
                 {
                     baValue = new byte[nValueEnd - found + 1];
                     Array.Copy(pData, found, baValue, 0, nValueEnd - found + 1);
-                    DemString3 = Encoding.ASCII.GetString(baValue).Trim();
-                    characterSet = DemString3;
+                    characterSet = Encoding.ASCII.GetString(baValue).Trim();
                 }
             }
         }
